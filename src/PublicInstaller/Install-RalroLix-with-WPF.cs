@@ -74,7 +74,7 @@ namespace LadybugsSetup
                     });
                     status.Text="Ladybugs est installe. Ouverture du launcher...";
                     progress.Value=100;
-                    var start=new ProcessStartInfo(Path.Combine(root,"RalroLix.exe"));start.UseShellExecute=true;Process.Start(start);window.Close();
+                    Process.Start(new ProcessStartInfo(Path.Combine(root,"RalroLix.exe")){UseShellExecute=true});window.Close();
                 }
             }catch(Exception x){status.Text="Installation non terminee : "+x.Message;progress.Value=0;}
         }
