@@ -26,7 +26,7 @@ namespace LadybugsSetup
         {
             if (args.Length==3 && args[0]=="--verify-manifest") {
                 try {
-                    LadybugsLauncher.AutomaticUpdater.Verify(
+                    AutomaticUpdater.Verify(
                         File.ReadAllBytes(args[1]),
                         Convert.FromBase64String(File.ReadAllText(args[2]).Trim())
                     );
